@@ -46,7 +46,7 @@ namespace RobotStudio.Services.Modeling
 			_settings.NameTable = new NameTable();
 			_settings.Schemas.Add(
 				"urn:abb-robotics-robotstudio-graphiccomponent",
-				new XmlTextReader(Path.Combine(RobotStudio.API.Internal.ApiConfiguration.DataDirectory, @"Schemas\GraphicComponentSchema.xsd"))
+				new XmlTextReader(Path.Combine(RobotStudio.API.Internal.ApiConfiguration.DataDirectory, @"Schemas/GraphicComponentSchema.xsd"))
 			);
 			_settings.ConformanceLevel = ConformanceLevel.Fragment;
 			_settings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;

@@ -22,7 +22,7 @@ namespace RobotStudio.Services.Modeling
         static LibraryCompiler()
         {
             _schemaSet = new XmlSchemaSet();
-            _schemaSet.Add("urn:abb-robotics-robotstudio-librarycompiler", new XmlTextReader(Path.Combine(ApiConfiguration.DataDirectory, "Schemas\\LibraryCompilerSchema.xsd")));
+            _schemaSet.Add("urn:abb-robotics-robotstudio-librarycompiler", new XmlTextReader(Path.Combine(ApiConfiguration.DataDirectory, "Schemas/LibraryCompilerSchema.xsd")));
         }
 
         static XmlSchemaSet _schemaSet;
@@ -541,10 +541,10 @@ namespace RobotStudio.Services.Modeling
 
                         if (fileNameGC.Length > 75)
                         {
-                            int p1 = fileNameGC.LastIndexOf('\\', 35);
-                            int p2 = fileNameGC.IndexOf('\\', fileNameGC.Length - 35);
+                            int p1 = fileNameGC.LastIndexOf(Path.DirectorySeparatorChar, 35);
+                            int p2 = fileNameGC.IndexOf(Path.DirectorySeparatorChar, fileNameGC.Length - 35);
                             if (p2 == -1)
-                                p2 = fileNameGC.LastIndexOf('\\');
+                                p2 = fileNameGC.LastIndexOf(Path.DirectorySeparatorChar);
                             fileNameGC = fileNameGC.Substring(0, p1 + 1) + "..." + fileNameGC.Substring(p2);
                         }
 

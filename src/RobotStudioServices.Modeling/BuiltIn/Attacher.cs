@@ -1,6 +1,7 @@
 using System;
 using ABB.Robotics.RobotStudio.Stations;
 using ABB.Robotics.Math;
+using ABB.Robotics.RobotStudio;
 using RobotStudio.API.Internal;
 using System.Collections.Generic;
 

@@ -60,6 +60,11 @@ namespace RobotStudio.Services.Modeling
         Minimum,
 
         /// <summary>
+        /// Output the usual progress messages.
+        /// </summary>
+        Normal,
+
+        /// <summary>
         /// Output a decent amount of progress messages.
         /// </summary>
         Medium,

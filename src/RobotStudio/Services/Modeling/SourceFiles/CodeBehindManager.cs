@@ -12,7 +12,7 @@ namespace RobotStudio.Services.Modeling
   using ABB.Robotics.RobotStudio.Stations;
   using System.Diagnostics;
   using System.Text;
-  using Win32;
+  using static Win32;
   using System.Configuration;
 
   /// <summary>
@@ -200,8 +200,9 @@ namespace RobotStudio.Services.Modeling
 
     private static bool VerifySignature(SmartComponent comp, string assemblyPath, string assemblyName)
     {
-      if (assemblyPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), StringComparison.InvariantCultureIgnoreCase)
-        || assemblyPath.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), StringComparison.InvariantCultureIgnoreCase))
+      string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+      if ((programFilesX86 != "" && assemblyPath.StartsWith(programFilesX86, StringComparison.InvariantCultureIgnoreCase))
+        || (programFiles != "" && assemblyPath.StartsWith(programFiles, StringComparison.InvariantCultureIgnoreCase)))
       {
         return true;
       }
