@@ -73,7 +73,7 @@ namespace RobotStudio.API.Internal
 
     public static class ApiConfiguration
     {
-        static readonly string HostDirectory = Path.GetDirectoryName(typeof(ApiConfiguration).Assembly.Location);
+        static readonly string HostDirectory = Path.GetDirectoryName(new Uri(typeof(ApiConfiguration).Assembly.CodeBase).LocalPath);
 
         public static string DataDirectory { get; set; } = Path.Combine(HostDirectory, "Data");
         public static string ABBLibraryDirectory { get; set; } = Path.Combine(HostDirectory, "ABB Library");
