@@ -409,6 +409,8 @@ namespace RobotStudio.Services.Modeling
                                                   smartComponent.Name));
                 }
             }
+            // copies made during the simulation are removed when it stops
+            BuiltIn.TransientChange.AfterSimulationStopped();
         }
 
         /// <summary>
