@@ -29,6 +29,7 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 				if( ( _min < _max && _min.HasValue && _max.HasValue ) )
 					return ValueValidationInfo.Valid;
 
+				_min = null;
 				return new ValueValidationInfo( ValueValidationResult.GreaterOrEqual );
 			}
 
@@ -40,6 +41,7 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 				if( _min < _max && _min.HasValue && _max.HasValue )
 					return ValueValidationInfo.Valid;
 
+				_max = null;
 				return new ValueValidationInfo( ValueValidationResult.LessOrEqual );
 			}
 
