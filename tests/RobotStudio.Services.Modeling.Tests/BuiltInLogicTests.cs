@@ -272,6 +272,68 @@ namespace RobotStudio.Services.Modeling.Tests
         }
 
         [Fact]
+        public void TimersStepOntoFireTimesWhileActive()
+        {
+            var t = Sc("Timer", P("StartTime", "Double", "1.005") + P("Interval", "Double") + P("Repeat", "Boolean") + P("CurrentTime", "Double"),
+                "<IOSignal name=\"Active\" signalType=\"DigitalInput\" value=\"1\"/>" + S("DigitalOutput", "Output"), true);
+            var m = Sc("MultiTimer", P("Count", "Int32", "1") + P("CurrentTime", "Double") + P("Time1", "Double", "0.505"),
+                "<IOSignal name=\"Active\" signalType=\"DigitalInput\" value=\"1\"/>" + S("DigitalOutput", "Output1"), true, Station.ActiveStation);
+            var stop = Sc("StopSimulation", "", S("DigitalInput", "Execute"), false, Station.ActiveStation);
+            Connect(t, "Output", stop, "Execute");
+            Connect(m, "Output1", stop, "Execute");
+            Simulator.Run(5000);
+            Assert.Equal(505, Simulator.CurrentTime, 6);
+            m.Properties["Time1"].Value = 2.0;
+            Simulator.Run(5000);
+            Assert.Equal(1005, Simulator.CurrentTime, 6);
+            t.IOSignals["Active"].Value = 0;
+            m.IOSignals["Active"].Value = 0;
+            Simulator.Run(3000);
+            Assert.Equal(3000, Simulator.CurrentTime);
+            Assert.Equal(0.0, t.Properties["CurrentTime"].Value);
+        }
+
+        [Fact]
+        public void LoggerPlaceholderRules()
+        {
+            var l = Sc("Logger", P("Format", "String", "{n}") + P("Message", "String") + P("Severity", "Int32") + P("n", "String"), "");
+            l.Properties["Format"].Value = "{n:i}{o:o}{1x} {z";
+            Assert.Equal("Format,Message,Severity,n,o", Names(l));
+            Assert.Equal(new[] { typeof(int), typeof(ProjectObject) }, new[] { l.Properties["n"].ValueType, l.Properties["o"].ValueType });
+            Assert.Equal("0(null) ", l.Properties["Message"].Value);
+        }
+
+        [Fact]
+        public void ApiInvokerMemberKinds()
+        {
+            var a = Sc("ApiInvoker", P("Object", "ABB.Robotics.RobotStudio.ProjectObject") + P("Member", "String"), S("DigitalInput", "Execute"));
+            a.Properties["Object"].Value = Station.ActiveStation;
+            var members = a.Properties["Member"].Attributes[KnownAttributeKey.AllowedValues].Split(';');
+            Assert.Contains("GetObjectFromUniqueId(System.String uniqueId)", members);
+            Assert.DoesNotContain(members, m => m.StartsWith("FindGraphicComponentsByType"));
+            var box = new Part(true);
+            a.Properties["Object"].Value = box;
+            a.Properties["Member"].Value = "PhysicsMotionControl";
+            Assert.Equal("None;Kinematic;Dynamic", a.Properties["value"].Attributes[KnownAttributeKey.AllowedValues]);
+            a.Properties["value"].Value = "Dynamic";
+            a.IOSignals["Execute"].Pulse();
+            Assert.Equal(RobotStudio.API.Internal.PhysicsMotionControl.Dynamic, box.PhysicsMotionControl);
+            a.Properties["Member"].Value = "DisplayName";
+            Assert.True(a.Properties["value"].ReadOnly && a.IOSignals["Execute"].ReadOnly);
+        }
+
+        [Fact]
+        public void EmptyExpressionsAreValidAndKeepVariables()
+        {
+            var l = Sc("LogicExpression", P("Expression", "String", "A", V), S("DigitalInput", "A") + S("DigitalOutput", "Result"));
+            Assert.True(l.Properties["Expression"].TrySetValue("").Success);
+            Assert.Equal("Expression,A,Result", Names(l));
+            var e = Sc("Expression", P("Expression", "String", "a", V) + P("Result", "Double") + P("a", "Double"), "");
+            Assert.True(e.Properties["Expression"].TrySetValue("").Success);
+            Assert.Equal("Expression,Result,a", Names(e));
+        }
+
+        [Fact]
         public void LogicGateOperators()
         {
             var g = Sc("LogicGate", P("Operator", "String", "AND") + P("Delay", "Double"), S("DigitalInput", "InputA", "InputB") + S("DigitalOutput", "Output"));
