@@ -705,7 +705,7 @@ namespace RobotStudio.Services.Modeling
 
 					signal.ReadOnly = ParseBoolean(iter.Current, "readOnly", type == Stations.IOSignalType.DigitalOutput || type == Stations.IOSignalType.AnalogOutput || type == Stations.IOSignalType.DigitalGroupOutput);
 					signal.AutoReset = ParseBoolean(iter.Current, "autoReset", false);
-					signal.UIVisible = ParseBoolean(iter.Current, "uiVisible", !signal.AutoReset || (type == Stations.IOSignalType.AnalogInput && type == Stations.IOSignalType.DigitalGroupInput || type == Stations.IOSignalType.DigitalInput));
+					signal.UIVisible = ParseBoolean(iter.Current, "uiVisible", !signal.AutoReset || (type == Stations.IOSignalType.AnalogInput || type == Stations.IOSignalType.DigitalGroupInput || type == Stations.IOSignalType.DigitalInput));
 
 					valueString = iter.Current.GetAttribute("minValue", "");
 					if (!String.IsNullOrEmpty(valueString))
