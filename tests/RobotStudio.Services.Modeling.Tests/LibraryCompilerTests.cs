@@ -57,7 +57,7 @@ namespace RobotStudio.Services.Modeling.Tests
                 "<Attribute name=\"W\" xpath=\"//gc:DynamicProperty[@name='W']/@value\"/><Attribute name=\"Big\" xpath=\"//@condition\"/>" +
                 "<Attribute name=\"A;B\"><Instance xpath=\"//gc:DynamicProperty[@name='S']/@value\" format=\"{A}x{B}\"/></Attribute>" +
                 "<Variable name=\"V\" value=\"Box_\"/><Variable name=\"U\" value=\"7\" condition=\"1 > 2\"/>" +
-                "<Variant fileName=\"Big.rslib\" W=\"9\" Big=\"false\" A=\"2\" B=\"3\"><DocumentProperties><Title>Large</Title><Comments>c</Comments>" +
+                "<Variant fileName=\"Big.rslib\" W=\"9\" Big=\"false\" A=\"2\" B=\"3\"><DocumentProperties><Title>Large</Title><Comments>c</Comments><Type>T</Type>" +
                 "</DocumentProperties></Variant><Variant fileName=\"out/a_long_folder_name/Small.rslib\" W=\"1\"><DocumentProperties><Image generate=\"false\"/>" +
                 "</DocumentProperties></Variant>" + Sc + "</Library>"),
                 "Small.png", "png:16", "sub/icon.png", "png:8",
@@ -69,12 +69,12 @@ namespace RobotStudio.Services.Modeling.Tests
             LibraryCompiler.Compile(Path.Combine(dir, "lib.xml"), dir, outDir, new LibraryCompiler.Options());
 
             var info = Info(Path.Combine(outDir, "Big.rslib"), out var big);
-            Assert.Equal(new[] { "Large", "Ann", "03", "c", "SmartComponent" }, new[] { info.Title, info.Author, info.Revision, info.Comments, info.Type });
+            Assert.Equal(new[] { "Large", "Ann", "03", "c", "T" }, new[] { info.Title, info.Author, info.Revision, info.Comments, info.Type });
             Assert.Equal(new Size(200, 150), info.Preview.Size);
             Assert.Equal("Box_{U}", big.Name);
             Assert.Equal("W=9,S=2x3", Props(big));
             info = Info(Path.Combine(outDir, "out/a_long_folder_name/Small.rslib"), out var small);
-            Assert.Equal(new[] { "Box {U}", "", "16" }, new[] { info.Title, info.Comments, info.Preview.Width.ToString() });
+            Assert.Equal(new[] { "Box {U}", "", "SmartComponent", "16" }, new[] { info.Title, info.Comments, info.Type, info.Preview.Width.ToString() });
             Assert.Equal("W=1,S=s,X=0", Props(small));
             Assert.Contains(Logger.Messages, m => m.Text.StartsWith("Created /") && m.Text.Contains("/.../") && m.Text.EndsWith("/a_long_folder_name/Small.rslib"));
             info = Info(Path.Combine(outDir, "robot.rslib"), out var robot);
