@@ -322,6 +322,7 @@ namespace RobotStudio.Services.Modeling
 						string llink = l.GetAttribute("link", "");
 
 						factors.Add(name, _angleFactor);
+						activeJoints.Add(name);
 						AddFourBarJoint(builder, name, parent, child, axis, cp1, cp2, clink, lp1, lp2, llink);
 					}
 				}

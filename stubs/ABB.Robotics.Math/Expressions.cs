@@ -16,9 +16,10 @@ namespace ABB.Robotics.Math
         private readonly Expression expr;
         private readonly List<string> names;
 
+        // A variable may be a dotted name such as Child.Value (the names an ExpressionBinding's sources give).
         public MathExpression(string expression)
         {
-            expr = Calc.Parse(expression.Replace("^", "**"), out names);
+            expr = Calc.Parse(Regex.Replace(expression, @"(?<!\[)\b[A-Za-z_]\w*(\.[A-Za-z_]\w*)+", "[$0]").Replace("^", "**"), out names);
             IsValid = names != null && Calc.Try(expr, names, 1.0, r => r != null && Type.GetTypeCode(r.GetType()) >= TypeCode.SByte
                 && Type.GetTypeCode(r.GetType()) <= TypeCode.Decimal);
         }
