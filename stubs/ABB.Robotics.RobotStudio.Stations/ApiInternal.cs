@@ -57,10 +57,17 @@ namespace RobotStudio.API.Internal
     {
         static IApiModelingService _modelingService;
 
-        // Created at first use by type name, as RobotStudio does at start-up.
+        // Created at first use by type name, as RobotStudio does at start-up (its user data folder made first).
         public static IApiModelingService ModelingService
-            => _modelingService ?? (_modelingService = (IApiModelingService)Activator.CreateInstance(Type.GetType(
-                   "RobotStudio.Services.Modeling.ModelingService, RobotStudio.Services.Modeling", true)));
+            => _modelingService ?? (_modelingService = CreateModelingService());
+
+        static IApiModelingService CreateModelingService()
+        {
+            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                "ABB Industrial IT\\Robotics IT\\RobotStudio\\"));
+            return (IApiModelingService)Activator.CreateInstance(Type.GetType(
+                "RobotStudio.Services.Modeling.ModelingService, RobotStudio.Services.Modeling", true));
+        }
 
         public static SimulatorService Simulator { get; } = new SimulatorService();
         public static ControllerService Controller { get; } = new ControllerService();
