@@ -70,7 +70,7 @@ namespace ABB.Robotics.RobotStudio.Stations
         {
             Name = name;
             ValueType = ResolveType(valueTypeFullName) ?? throw new ArgumentException("Unknown value type '" + valueTypeFullName + "'");
-            _value = ValueType.IsValueType ? Activator.CreateInstance(ValueType) : null;
+            _value = ValueType.IsValueType ? Activator.CreateInstance(ValueType) : ValueType == typeof(string) ? "" : null;
         }
 
         public string Name { get; }
@@ -349,7 +349,7 @@ namespace ABB.Robotics.RobotStudio.Stations
     }
 
     public class SmartComponent : GraphicComponent, IHasGraphicComponents, IHasDynamicProperties, IHasIOSignals,
-        IHasPropertyBindings, IHasIOConnections
+        IHasPropertyBindings, IHasIOConnections, IAttachableParent
     {
         public SmartComponent()
         {
@@ -382,6 +382,11 @@ namespace ABB.Robotics.RobotStudio.Stations
         public Image Icon => Assets.TryGetAsset("Icon", out var icon) ? Image.FromStream(new MemoryStream(icon.GetData())) : null;
 
         public void RaisePropertyChanged(DynamicProperty property) { }
+
+        // Children attach to the component's own frame; not to itself or one of its descendants.
+        public bool CanAttachChild(IAttachableChild child) => child is GraphicComponent && !GetAllParents(true).Contains(child as ProjectObject);
+        public bool Attach(IAttachableChild child, bool mount, Matrix4 offset) => Attachment.Attach(this, Transform.GlobalMatrix, child, mount, offset);
+        public bool Detach(IAttachableChild child) => Attachment.Detach(this, child);
 
         public void InitializeCodeBehind() => ApiServices.ModelingService.SmartComponent.InitializeCodeBehind(this);
 
