@@ -383,7 +383,7 @@ namespace ABB.Robotics.RobotStudio.Stations
 
         public void RaisePropertyChanged(DynamicProperty property) { }
 
-        // Children attach to the component's own frame; not to itself or one of its descendants.
+        // Children attach to the component's own frame; the component itself and its parents cannot attach to it.
         public bool CanAttachChild(IAttachableChild child) => child is GraphicComponent && !GetAllParents(true).Contains(child as ProjectObject);
         public bool Attach(IAttachableChild child, bool mount, Matrix4 offset) => Attachment.Attach(this, Transform.GlobalMatrix, child, mount, offset);
         public bool Detach(IAttachableChild child) => Attachment.Detach(this, child);
