@@ -8,7 +8,6 @@ namespace RobotStudio.Services.Modeling.Tests
     {
         public static Station NewStation()
         {
-            Simulator.StopAsync();
             var station = new Station();
             Station.ActiveStation = station;
             return station;
