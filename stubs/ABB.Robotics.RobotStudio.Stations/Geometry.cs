@@ -38,8 +38,7 @@ namespace ABB.Robotics.RobotStudio.Stations
         {
             base.CopyFrom(source);
             _bodies = new ProjectObjectCollection<Body>(this);
-            foreach (Body b in ((Part)source)._bodies)
-                _bodies.Add((Body)b.Copy());
+            ((Part)source)._bodies.CopyTo(_bodies);
         }
     }
 

@@ -95,6 +95,12 @@ namespace ABB.Robotics.RobotStudio.Stations
             foreach (var item in Items.ToList()) Remove(item);
         }
 
+        // Adds a copy of each item to target (a copied owner's new collection).
+        internal void CopyTo(ProjectObjectCollection<T> target)
+        {
+            foreach (var item in Items) target.Add((T)item.Copy());
+        }
+
         bool IProjectObjectCollection.RemoveObject(ProjectObject obj)
         {
             if (!(obj is T item) || !Items.Contains(item)) return false;
@@ -113,7 +119,7 @@ namespace ABB.Robotics.RobotStudio.Stations
         internal GraphicComponentCollection CopyFor(ProjectObject owner)
         {
             var copy = new GraphicComponentCollection(owner);
-            foreach (var gc in Items) copy.Add((GraphicComponent)gc.Copy());
+            CopyTo(copy);
             return copy;
         }
 
@@ -177,7 +183,7 @@ namespace ABB.Robotics.RobotStudio.Stations
             Attributes = new AttributeDictionary(gc.Attributes);
             _gfx = new GfxObject();
             Frames = new ProjectObjectCollection<Frame>(this);
-            foreach (var f in gc.Frames) Frames.Add((Frame)f.Copy());
+            gc.Frames.CopyTo(Frames);
         }
 
         public GraphicComponent CopyInstance() => (GraphicComponent)Copy();

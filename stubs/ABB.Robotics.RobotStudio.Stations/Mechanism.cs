@@ -174,8 +174,7 @@ namespace ABB.Robotics.RobotStudio.Stations
             base.CopyFrom(source);
             var s = (Mechanism)source;
             _links = new ProjectObjectCollection<GraphicComponent>(this);
-            foreach (GraphicComponent link in s._links)
-                _links.Add((GraphicComponent)link.Copy());
+            s._links.CopyTo(_links);
             _jointValues = (double[])s._jointValues.Clone();
             _userPositions = new Dictionary<string, double[]>(s._userPositions);
             Definition = new MechanismDef();
@@ -249,13 +248,13 @@ namespace ABB.Robotics.RobotStudio.Stations
         }
     }
 
-    // A flange of a mechanism: a frame on one of its links that children attach to.
-    public class Flange : IAttachableParent
+    // A named frame on one of a mechanism's links that children attach to: a flange or tool data.
+    public abstract class MechanismAttachFrame : IAttachableParent
     {
         readonly Mechanism _mechanism;
         readonly MechanismFrame _frame;
 
-        internal Flange(Mechanism mechanism, MechanismFrame frame) { _mechanism = mechanism; _frame = frame; }
+        internal MechanismAttachFrame(Mechanism mechanism, MechanismFrame frame) { _mechanism = mechanism; _frame = frame; }
 
         public string Name => _frame.Name;
 
@@ -267,24 +266,18 @@ namespace ABB.Robotics.RobotStudio.Stations
         public bool Detach(IAttachableChild child) => Attachment.Detach(this, child);
     }
 
-    // Tool data (TCP) of a tool mechanism: a frame on one of its links that children attach to.
-    public class ToolDataInfo : IAttachableParent
+    // A flange of a mechanism.
+    public class Flange : MechanismAttachFrame
     {
-        readonly Mechanism _mechanism;
-        readonly MechanismFrame _frame;
+        internal Flange(Mechanism mechanism, MechanismFrame frame) : base(mechanism, frame) { }
+    }
 
-        internal ToolDataInfo(Mechanism mechanism, MechanismFrame frame) { _mechanism = mechanism; _frame = frame; }
-
-        public string Name => _frame.Name;
-
-        public bool CanAttachChild(IAttachableChild child) => child is GraphicComponent && child != _mechanism;
+    // Tool data (TCP) of a tool mechanism.
+    public class ToolDataInfo : MechanismAttachFrame
+    {
+        internal ToolDataInfo(Mechanism mechanism, MechanismFrame frame) : base(mechanism, frame) { }
 
         public bool Attach(IAttachableChild child, bool mount) => Attach(child, mount, Matrix4.Identity);
-
-        public bool Attach(IAttachableChild child, bool mount, Matrix4 offset) =>
-            Attachment.Attach(this, _mechanism.GetGlobalFrame(_frame), child, mount, offset);
-
-        public bool Detach(IAttachableChild child) => Attachment.Detach(this, child);
     }
 
     // A robot controller in the station, connected to a virtual controller. IOValues is its IO table (signal name ->

@@ -150,32 +150,45 @@ namespace ABB.Robotics.RobotStudio.Stations
         }
     }
 
-    public class DynamicPropertyCollection : IEnumerable<DynamicProperty>
+    // A component's properties or signals, looked up by name (null for a missing name).
+    public abstract class NamedItemCollection<T> : IEnumerable<T> where T : class
     {
-        readonly List<DynamicProperty> _items = new List<DynamicProperty>();
+        readonly List<T> _items = new List<T>();
         readonly ProjectObject _owner;
+        readonly string _kind;
 
-        public DynamicPropertyCollection(ProjectObject owner) { _owner = owner; }
+        internal NamedItemCollection(ProjectObject owner, string kind) { _owner = owner; _kind = kind; }
 
-        public DynamicProperty this[string name] => _items.FirstOrDefault(p => p.Name == name);
+        internal abstract string NameOf(T item);
+        internal abstract void SetParent(T item, ProjectObject parent);
+
+        public T this[string name] => _items.FirstOrDefault(i => NameOf(i) == name);
         public int Count => _items.Count;
         public bool Contains(string name) => this[name] != null;
 
-        public void Add(DynamicProperty property)
+        public void Add(T item)
         {
-            if (Contains(property.Name)) throw new ArgumentException("A property named '" + property.Name + "' already exists");
-            _items.Add(property);
-            property.Parent = _owner;
+            if (Contains(NameOf(item))) throw new ArgumentException("A " + _kind + " named '" + NameOf(item) + "' already exists");
+            _items.Add(item);
+            SetParent(item, _owner);
         }
 
         public void Remove(string name)
         {
-            var p = this[name];
-            if (p != null && _items.Remove(p)) p.Parent = null;
+            var item = this[name];
+            if (item != null && _items.Remove(item)) SetParent(item, null);
         }
 
-        public IEnumerator<DynamicProperty> GetEnumerator() => _items.GetEnumerator();
+        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class DynamicPropertyCollection : NamedItemCollection<DynamicProperty>
+    {
+        public DynamicPropertyCollection(ProjectObject owner) : base(owner, "property") { }
+
+        internal override string NameOf(DynamicProperty item) => item.Name;
+        internal override void SetParent(DynamicProperty item, ProjectObject parent) => item.Parent = parent;
     }
 
     public class IOSignal
@@ -244,32 +257,12 @@ namespace ABB.Robotics.RobotStudio.Stations
         }
     }
 
-    public class IOSignalCollection : IEnumerable<IOSignal>
+    public class IOSignalCollection : NamedItemCollection<IOSignal>
     {
-        readonly List<IOSignal> _items = new List<IOSignal>();
-        readonly ProjectObject _owner;
+        public IOSignalCollection(ProjectObject owner) : base(owner, "signal") { }
 
-        public IOSignalCollection(ProjectObject owner) { _owner = owner; }
-
-        public IOSignal this[string name] => _items.FirstOrDefault(s => s.Name == name);
-        public int Count => _items.Count;
-        public bool Contains(string name) => this[name] != null;
-
-        public void Add(IOSignal signal)
-        {
-            if (Contains(signal.Name)) throw new ArgumentException("A signal named '" + signal.Name + "' already exists");
-            _items.Add(signal);
-            signal.Parent = _owner;
-        }
-
-        public void Remove(string name)
-        {
-            var s = this[name];
-            if (s != null && _items.Remove(s)) s.Parent = null;
-        }
-
-        public IEnumerator<IOSignal> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal override string NameOf(IOSignal item) => item.Name;
+        internal override void SetParent(IOSignal item, ProjectObject parent) => item.Parent = parent;
     }
 
     // Source/target objects may be given by name only (GraphicComponentCompiler passes null objects for
