@@ -144,9 +144,23 @@ namespace ABB.Robotics.RobotStudio.Stations
                 return type.IsValueType ? throw new InvalidCastException("null is not a valid " + type.Name) : (object)null;
             if (type.IsInstanceOfType(value)) return value;
             if (type.IsEnum && value is string s) return Enum.Parse(type, s);
+            if (type == typeof(Vector3) && value is string text && TryParseVector(text.Trim(), out var vector)) return vector;
             if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(type))
                 return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
             throw new InvalidCastException(string.Format("Cannot convert {0} to {1}", value.GetType().FullName, type.FullName));
+        }
+
+        // The host's UI reads a Vector3 typed as "x,y,z" or "[x y z]".
+        static bool TryParseVector(string text, out Vector3 vector)
+        {
+            bool bracketed = text.StartsWith("[") && text.EndsWith("]");
+            string[] parts = bracketed ? text.Trim('[', ']').Split((char[])null, StringSplitOptions.RemoveEmptyEntries) : text.Split(',');
+            var xyz = new double[3];
+            bool ok = parts.Length == 3;
+            for (int i = 0; ok && i < 3; i++)
+                ok = double.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out xyz[i]);
+            vector = ok ? new Vector3(xyz) : default(Vector3);
+            return ok;
         }
     }
 
@@ -241,6 +255,7 @@ namespace ABB.Robotics.RobotStudio.Stations
             try { v = DynamicProperty.ConvertValue(value, GetValueType()); }
             catch (Exception ex) { return new ValueValidationInfo(ValueValidationResult.Invalid, ex.Message); }
             Value = v;
+            if (AutoReset && Convert.ToDouble(v) != 0) Value = 0; // the host's UI sets an autoReset input back at once
             return ValueValidationInfo.Valid;
         }
 
