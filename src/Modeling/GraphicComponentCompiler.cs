@@ -46,7 +46,7 @@ namespace RobotStudio.Services.Modeling
 			_settings.NameTable = new NameTable();
 			_settings.Schemas.Add(
 				"urn:abb-robotics-robotstudio-graphiccomponent",
-				new XmlTextReader(Path.Combine(RobotStudio.API.Internal.ApiConfiguration.DataDirectory, @"Schemas/GraphicComponentSchema.xsd"))
+				Path.Combine(RobotStudio.API.Internal.ApiConfiguration.DataDirectory, @"Schemas/GraphicComponentSchema.xsd")
 			);
 			_settings.ConformanceLevel = ConformanceLevel.Fragment;
 			_settings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
@@ -118,7 +118,7 @@ namespace RobotStudio.Services.Modeling
 
 			// attributes
 			var iter = nav.Select("gc:Attributes/gc:Attribute", _nsm);
-			while (iter.MoveNext())
+			while (gc != null && iter.MoveNext())
 			{
 				string val = iter.Current.GetAttribute("value", "");
 				MathExpression exp = new MathExpression(val);
@@ -791,6 +791,7 @@ namespace RobotStudio.Services.Modeling
 				{
 					var lib = Stations.GraphicComponentLibrary.Load(Path.Combine(RobotStudio.API.Internal.ApiConfiguration.ABBLibraryDirectory, @"Components\Expression.rslib"), true);
 					Stations.SmartComponent expressionComp = lib.RootComponent.CopyInstance() as Stations.SmartComponent;
+					lib.Close();
 					expressionComp.UIVisible = false;
 					(obj as Stations.IHasGraphicComponents).GraphicComponents.Add(expressionComp);
 
@@ -863,9 +864,9 @@ namespace RobotStudio.Services.Modeling
 			{
 				doc.Load(lang);
 
-				string path = String.Format("/ns:LibraryResource/ns:SmartComponent[@name='{0}']", sc.Name);
+				string path = "/ns:LibraryResource/ns:SmartComponent";
 
-				XmlElement el = doc.SelectSingleNode(path, nsm) as XmlElement;
+				XmlElement el = doc.SelectNodes(path, nsm).OfType<XmlElement>().FirstOrDefault(e => e.GetAttribute("name") == sc.Name);
 
 				if (el != null)
 				{

@@ -22,7 +22,7 @@ namespace RobotStudio.Services.Modeling
         static LibraryCompiler()
         {
             _schemaSet = new XmlSchemaSet();
-            _schemaSet.Add("urn:abb-robotics-robotstudio-librarycompiler", new XmlTextReader(Path.Combine(ApiConfiguration.DataDirectory, "Schemas/LibraryCompilerSchema.xsd")));
+            _schemaSet.Add("urn:abb-robotics-robotstudio-librarycompiler", Path.Combine(ApiConfiguration.DataDirectory, "Schemas/LibraryCompilerSchema.xsd"));
         }
 
         static XmlSchemaSet _schemaSet;
@@ -203,6 +203,12 @@ namespace RobotStudio.Services.Modeling
             {
                 GraphicComponentCompiler.Detail = DetailLevels.Default;
                 GraphicComponentCompiler.Progress = null;
+                if (_form != null)
+                {
+                    _form.Close();
+                    _form.Dispose();
+                    _form = null;
+                }
             }
         }
 
@@ -400,7 +406,7 @@ namespace RobotStudio.Services.Modeling
                     {
                         string condition = props.Current.GetAttribute("condition", "");
                         if (string.IsNullOrEmpty(condition) || EvaluateCondition(Replace(condition, matches)) == true)
-                            matches.Add(props.Current.GetAttribute("name", ""), Replace(props.Current.GetAttribute("value", ""), matches));
+                            matches[props.Current.GetAttribute("name", "")] = Replace(props.Current.GetAttribute("value", ""), matches);
                     }
                     XmlDocument xmlDoc = null;
                     if (string.IsNullOrEmpty(model) == false)
@@ -498,7 +504,8 @@ namespace RobotStudio.Services.Modeling
                     }
                     else if (File.Exists(io.Source))
                     {
-                        img = new Bitmap(io.Source);
+                        using (Bitmap file = new Bitmap(io.Source))
+                            img = new Bitmap(file);
                     }
                     else if (gc is SmartComponent)
                     {

@@ -26,6 +26,7 @@ namespace RobotStudio.Services.Modeling
 				trustData.FileInfoPtr = unmanagedFileInfo;
 
 				WinVerifyTrustResult result = WinVerifyTrust(INVALID_HANDLE_VALUE, new Guid(WINTRUST_ACTION_GENERIC_VERIFY_V2), trustData);
+				GC.KeepAlive(fileInfo);
 				Marshal.FreeHGlobal(unmanagedFileInfo);
 				return result == WinVerifyTrustResult.Success;
 			}

@@ -275,9 +275,9 @@ namespace RobotStudio.Services.Modeling.Tests
         public void TimersStepOntoFireTimesWhileActive()
         {
             var t = Sc("Timer", P("StartTime", "Double", "1.005") + P("Interval", "Double") + P("Repeat", "Boolean") + P("CurrentTime", "Double"),
-                "<IOSignal name=\"Active\" signalType=\"DigitalInput\" value=\"1\"/>" + S("DigitalOutput", "Output"), true);
+                "<IOSignal name=\"Active\" signalType=\"DigitalInput\" value=\"1\"/>" + S("DigitalInput", "Reset") + S("DigitalOutput", "Output"), true);
             var m = Sc("MultiTimer", P("Count", "Int32", "1") + P("CurrentTime", "Double") + P("Time1", "Double", "0.505"),
-                "<IOSignal name=\"Active\" signalType=\"DigitalInput\" value=\"1\"/>" + S("DigitalOutput", "Output1"), true, Station.ActiveStation);
+                "<IOSignal name=\"Active\" signalType=\"DigitalInput\" value=\"1\"/>" + S("DigitalInput", "Reset") + S("DigitalOutput", "Output1"), true, Station.ActiveStation);
             var stop = Sc("StopSimulation", "", S("DigitalInput", "Execute"), false, Station.ActiveStation);
             Connect(t, "Output", stop, "Execute");
             Connect(m, "Output1", stop, "Execute");
@@ -291,6 +291,17 @@ namespace RobotStudio.Services.Modeling.Tests
             Simulator.Run(3000);
             Assert.Equal(3000, Simulator.CurrentTime);
             Assert.Equal(0.0, t.Properties["CurrentTime"].Value);
+            // reset at 0.503 s of simulation, both step onto their own 1.005 s
+            var a = Sc("Timer", P("StartTime", "Double", "0.503") + P("Interval", "Double") + P("Repeat", "Boolean") + P("CurrentTime", "Double"),
+                "<IOSignal name=\"Active\" signalType=\"DigitalInput\" value=\"1\"/>" + S("DigitalOutput", "Output"), true, Station.ActiveStation);
+            Connect(a, "Output", t, "Reset");
+            Connect(a, "Output", m, "Reset");
+            t.IOSignals["Active"].Value = 1;
+            m.IOSignals["Active"].Value = 1;
+            m.Properties["Time1"].Value = 1.005;
+            Simulator.Run(5000);
+            Assert.Equal(1.005, (double)t.Properties["CurrentTime"].Value, 6);
+            Assert.Equal(1.005, (double)m.Properties["CurrentTime"].Value, 6);
         }
 
         [Fact]

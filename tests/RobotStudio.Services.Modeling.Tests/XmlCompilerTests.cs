@@ -205,7 +205,7 @@ namespace RobotStudio.Services.Modeling.Tests
         {
             string dir = Dir("station", "counter.rslib", CounterLib);
             var station = Host.NewStation();
-            Xml.Import("<Station" + Ns + "><Properties><DynamicProperty name=\"Goal\" valueType=\"System.Int32\" value=\"2\"/></Properties><GraphicComponents>" +
+            Xml.Import("<Station" + Ns + "><Attributes><Attribute key=\"k\" value=\"1\"/></Attributes><Properties><DynamicProperty name=\"Goal\" valueType=\"System.Int32\" value=\"2\"/></Properties><GraphicComponents>" +
                 "<SmartComponent name=\"Top\"><GraphicComponents>" + AB + "<EmbeddedLibrary name=\"C1\" source=\"counter.rslib\"/></GraphicComponents>" + ABLinks + "</SmartComponent>" +
                 "<SmartComponent name=\"Loose\" codeBehind=\"RobotStudio.Services.Modeling.BuiltIn.Counter, RobotStudio.Services.Modeling\"/><Part name=\"P\"/></GraphicComponents>" +
                 "<Bindings><PropertyBinding source=\"Goal\" target=\"Top.C1.Count\"/></Bindings><Connections><IOConnection source=\"Top.A.Out\" target=\"Top.C1.Increase\"/></Connections></Station>", station, dir, "", "", null);

@@ -67,6 +67,7 @@ namespace RobotStudio.Services.Modeling.BuiltIn
             if (string.IsNullOrEmpty(expressionString))
             {
                 // Empty expressions are valid
+                component.StateCache.Remove(CacheKey);
                 return;
             }
             ABB.Robotics.Math.LogicExpression expression = new ABB.Robotics.Math.LogicExpression(expressionString);

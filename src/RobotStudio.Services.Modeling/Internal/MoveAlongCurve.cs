@@ -57,6 +57,10 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 
 		public override void OnIOSignalValueChanged(SmartComponent component, IOSignal changedSignal)
 		{
+			if ((int)changedSignal.Value == 0)
+			{
+				return;
+			}
 			switch (changedSignal.Name)
 			{
 			case "Execute":

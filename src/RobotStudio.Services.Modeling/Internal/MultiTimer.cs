@@ -64,12 +64,13 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 			{
 				return 0.0;
 			}
+			double currentTime = GetCurrentTime(component);
 			double num = double.MaxValue;
 			int num2 = (int)component.Properties["Count"].Value;
 			for (int i = 1; i <= num2; i++)
 			{
 				double num3 = (double)component.Properties["Time" + i].Value * 1000.0;
-				if (dPrevSimTime < num3 && num3 < num)
+				if (currentTime < num3 && num3 < num)
 				{
 					num = num3;
 				}
@@ -78,7 +79,7 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 			{
 				return 0.0;
 			}
-			return num - dPrevSimTime;
+			return num - currentTime;
 		}
 
 		public override void OnSimulationStep(SmartComponent component, double dSimTime, double dPrevSimTime)

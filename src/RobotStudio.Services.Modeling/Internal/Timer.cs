@@ -49,11 +49,11 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 			double num2 = (double)component.Properties["Interval"].Value * 1000.0;
 			double num3 = ((bool)component.Properties["Repeat"].Value && num2 > 0.0) ? Math.Ceiling((currentTime - num) / num2) : 0.0;
 			double num4 = num + num3 * num2;
-			if (num4 <= dPrevSimTime)
+			if (num4 <= currentTime)
 			{
 				return 0.0;
 			}
-			return num4 - dPrevSimTime;
+			return num4 - currentTime;
 		}
 
 		public override void OnSimulationStep(SmartComponent component, double dSimTime, double dPrevSimTime)

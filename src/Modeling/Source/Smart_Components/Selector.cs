@@ -27,7 +27,7 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 				{
 					int index = (int)component.Properties["Index"].Value;
 
-					if( parent.GraphicComponents.Count > index )
+					if( index >= 0 && parent.GraphicComponents.Count > index )
 					{
 						child = parent.GraphicComponents[index];
 					}

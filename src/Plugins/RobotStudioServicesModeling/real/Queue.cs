@@ -25,6 +25,7 @@ namespace RobotStudio.Services.Modeling.BuiltIn
                     }
                 }
                 component.StateCache.Remove("Queue");
+                component.Properties["Queue"].Value = String.Join(";", Array.ConvertAll(cacheQueue.ToArray(), o => o.UniqueId));
             }
             else
             {

@@ -41,6 +41,12 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 
         public override void OnPropertyValueChanged(SmartComponent component, DynamicProperty changedProperty, object oldValue)
         {
+            object obj;
+            if (component.StateCache.TryGetValue("SoundPlayer", out obj))
+            {
+                ((System.Media.SoundPlayer)obj).Stream.Dispose();
+                ((System.Media.SoundPlayer)obj).Dispose();
+            }
             component.StateCache.Remove("SoundPlayer");
         }
     }

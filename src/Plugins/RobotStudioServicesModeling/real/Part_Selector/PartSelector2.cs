@@ -14,7 +14,7 @@ namespace RobotStudio.Services.Modeling.BuiltIn
         {
             if (changedProperty.Name == "Directory")
             {
-                string[] filenames = Directory.GetFiles((string)changedProperty.Value, "*.sat");
+                string[] filenames = Directory.Exists((string)changedProperty.Value) ? Directory.GetFiles((string)changedProperty.Value, "*.sat") : new string[0];
 
                 string allowedValues = null;
                 foreach (string s in filenames)

@@ -201,8 +201,8 @@ namespace RobotStudio.Services.Modeling
     private static bool VerifySignature(SmartComponent comp, string assemblyPath, string assemblyName)
     {
       string programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-      if ((programFilesX86 != "" && assemblyPath.StartsWith(programFilesX86, StringComparison.InvariantCultureIgnoreCase))
-        || (programFiles != "" && assemblyPath.StartsWith(programFiles, StringComparison.InvariantCultureIgnoreCase)))
+      if ((programFilesX86 != "" && assemblyPath.StartsWith(programFilesX86 + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase))
+        || (programFiles != "" && assemblyPath.StartsWith(programFiles + Path.DirectorySeparatorChar, StringComparison.InvariantCultureIgnoreCase)))
       {
         return true;
       }

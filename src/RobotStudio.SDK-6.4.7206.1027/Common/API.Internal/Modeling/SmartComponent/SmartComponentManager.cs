@@ -103,7 +103,14 @@ namespace RobotStudio.Services.Modeling
                 SmartComponentCodeBehind codeBehind = CodeBehindManager.GetCodeBehind(comp);
                 if (codeBehind != null)
                 {
-                    codeBehind.OnLoad(comp);
+                    try
+                    {
+                        codeBehind.OnLoad(comp);
+                    }
+                    catch (Exception ex)
+                    {
+                        RaiseError(new ErrorEventArgs(comp, ErrorCode.CodeBehindException, ex, comp.Name));
+                    }
                 }
             }
 
@@ -549,6 +556,8 @@ namespace RobotStudio.Services.Modeling
         public static bool IsValidIdentifier(string id)
         {
             id = id.ToLowerInvariant();
+            if (id.Length == 0)
+                return false;
 
             for (int i = 0; i < id.Length; ++i)
             {
