@@ -16,6 +16,7 @@ namespace RobotStudio.Services.Modeling.BuiltIn
             if (component.StateCache.ContainsKey("Queue"))
             {
                 System.Collections.Generic.Queue<ProjectObject> q = (System.Collections.Generic.Queue<ProjectObject>)component.StateCache["Queue"];
+                int count = q.Count;
                 while (q.Count > 0)
                 {
                     ProjectObject o = q.Dequeue();
@@ -25,7 +26,8 @@ namespace RobotStudio.Services.Modeling.BuiltIn
                     }
                 }
                 component.StateCache.Remove("Queue");
-                component.Properties["Queue"].Value = String.Join(";", Array.ConvertAll(cacheQueue.ToArray(), o => o.UniqueId));
+                if (cacheQueue.Count != count)
+                    component.Properties["Queue"].Value = String.Join(";", Array.ConvertAll(cacheQueue.ToArray(), o => o.UniqueId));
             }
             else
             {
