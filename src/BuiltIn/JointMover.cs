@@ -40,11 +40,11 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 		{
 			if (changedProperty.Name == "Mechanism")
 			{
-				int num = 1;
-				while (component.Properties.Contains("J" + num))
+				int joint = 1;
+				while (component.Properties.Contains("J" + joint))
 				{
-					component.Properties.Remove("J" + num);
-					num++;
+					component.Properties.Remove("J" + joint);
+					joint++;
 				}
 				Mechanism mechanism = changedProperty.Value as Mechanism;
 				if (mechanism == null)
@@ -55,54 +55,54 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 				mechanism.GetStaticJointLimits(out double[] lower, out double[] upper);
 				for (int i = 0; i < jointTypes.Length; i++)
 				{
-					DynamicProperty dynamicProperty2 = new DynamicProperty("J" + (i + 1), "System.Double");
+					DynamicProperty jointProperty = new DynamicProperty("J" + (i + 1), "System.Double");
 					if (jointTypes[i] == JointType.Linear)
 					{
-						dynamicProperty2.Attributes.Add(KnownAttributeKey.Quantity, "Length");
+						jointProperty.Attributes.Add(KnownAttributeKey.Quantity, "Length");
 					}
 					else if (jointTypes[i] == JointType.Rotational)
 					{
-						dynamicProperty2.Attributes.Add(KnownAttributeKey.Quantity, "Angle");
+						jointProperty.Attributes.Add(KnownAttributeKey.Quantity, "Angle");
 					}
 					if ((bool)component.Properties["Relative"].Value)
 					{
-						dynamicProperty2.Attributes.Add(KnownAttributeKey.MinValue, System.Convert.ToString(lower[i] - upper[i], CultureInfo.InvariantCulture));
-						dynamicProperty2.Attributes.Add(KnownAttributeKey.MaxValue, System.Convert.ToString(upper[i] - lower[i], CultureInfo.InvariantCulture));
+						jointProperty.Attributes.Add(KnownAttributeKey.MinValue, System.Convert.ToString(lower[i] - upper[i], CultureInfo.InvariantCulture));
+						jointProperty.Attributes.Add(KnownAttributeKey.MaxValue, System.Convert.ToString(upper[i] - lower[i], CultureInfo.InvariantCulture));
 					}
 					else
 					{
-						dynamicProperty2.Attributes.Add(KnownAttributeKey.MinValue, System.Convert.ToString(lower[i], CultureInfo.InvariantCulture));
-						dynamicProperty2.Attributes.Add(KnownAttributeKey.MaxValue, System.Convert.ToString(upper[i], CultureInfo.InvariantCulture));
+						jointProperty.Attributes.Add(KnownAttributeKey.MinValue, System.Convert.ToString(lower[i], CultureInfo.InvariantCulture));
+						jointProperty.Attributes.Add(KnownAttributeKey.MaxValue, System.Convert.ToString(upper[i], CultureInfo.InvariantCulture));
 					}
-					dynamicProperty2.Attributes.Add(KnownAttributeKey.Slider, "true");
-					component.Properties.Add(dynamicProperty2);
+					jointProperty.Attributes.Add(KnownAttributeKey.Slider, "true");
+					component.Properties.Add(jointProperty);
 				}
 			}
 			else
 			{
-				if (!(changedProperty.Name == "Relative"))
+				if (changedProperty.Name != "Relative")
 				{
 					return;
 				}
-				Mechanism mechanism2 = component.Properties["Mechanism"].Value as Mechanism;
-				if (mechanism2 != null)
+				Mechanism mechanism = component.Properties["Mechanism"].Value as Mechanism;
+				if (mechanism != null)
 				{
-					mechanism2.GetStaticJointLimits(out double[] lower2, out double[] upper2);
-					for (int j = 0; j < lower2.Length; j++)
+					mechanism.GetStaticJointLimits(out double[] lower, out double[] upper);
+					for (int j = 0; j < lower.Length; j++)
 					{
 						string name = "J" + (j + 1);
-						DynamicProperty dynamicProperty3 = component.Properties[name];
-						if (dynamicProperty3 != null)
+						DynamicProperty jointProperty = component.Properties[name];
+						if (jointProperty != null)
 						{
 							if ((bool)changedProperty.Value)
 							{
-								dynamicProperty3.Attributes[KnownAttributeKey.MinValue] = System.Convert.ToString(lower2[j] - upper2[j], CultureInfo.InvariantCulture);
-								dynamicProperty3.Attributes[KnownAttributeKey.MaxValue] = System.Convert.ToString(upper2[j] - lower2[j], CultureInfo.InvariantCulture);
+								jointProperty.Attributes[KnownAttributeKey.MinValue] = System.Convert.ToString(lower[j] - upper[j], CultureInfo.InvariantCulture);
+								jointProperty.Attributes[KnownAttributeKey.MaxValue] = System.Convert.ToString(upper[j] - lower[j], CultureInfo.InvariantCulture);
 							}
 							else
 							{
-								dynamicProperty3.Attributes[KnownAttributeKey.MinValue] = System.Convert.ToString(lower2[j], CultureInfo.InvariantCulture);
-								dynamicProperty3.Attributes[KnownAttributeKey.MaxValue] = System.Convert.ToString(upper2[j], CultureInfo.InvariantCulture);
+								jointProperty.Attributes[KnownAttributeKey.MinValue] = System.Convert.ToString(lower[j], CultureInfo.InvariantCulture);
+								jointProperty.Attributes[KnownAttributeKey.MaxValue] = System.Convert.ToString(upper[j], CultureInfo.InvariantCulture);
 							}
 						}
 					}
@@ -112,44 +112,44 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 
 		private double[] GetEndPose(SmartComponent component)
 		{
-			double[] array;
+			double[] endPose;
 			if (component.StateCache.TryGetValue("EndPose", out object obj))
 			{
-				array = (double[])obj;
+				endPose = (double[])obj;
 			}
 			else
 			{
-				array = CalcEndPose(component);
-				component.StateCache.Add("EndPose", array);
+				endPose = CalcEndPose(component);
+				component.StateCache.Add("EndPose", endPose);
 			}
-			return array;
+			return endPose;
 		}
 
 		protected virtual double[] CalcEndPose(SmartComponent component)
 		{
-			List<double> list = new List<double>();
-			double[] array = null;
+			List<double> endPose = new List<double>();
+			double[] currentValues = null;
 			if ((bool)component.Properties["Relative"].Value)
 			{
 				Mechanism mechanism = component.Properties["Mechanism"].Value as Mechanism;
 				if (mechanism != null)
 				{
-					array = mechanism.GetJointValues();
+					currentValues = mechanism.GetJointValues();
 				}
 			}
-			int num = 1;
-			DynamicProperty dynamicProperty;
-			while ((dynamicProperty = component.Properties["J" + num]) != null)
+			int joint = 1;
+			DynamicProperty jointProperty;
+			while ((jointProperty = component.Properties["J" + joint]) != null)
 			{
-				double num2 = (double)dynamicProperty.Value;
-				if (array != null)
+				double jointValue = (double)jointProperty.Value;
+				if (currentValues != null)
 				{
-					num2 += array[num - 1];
+					jointValue += currentValues[joint - 1];
 				}
-				list.Add(num2);
-				num++;
+				endPose.Add(jointValue);
+				joint++;
 			}
-			return list.ToArray();
+			return endPose.ToArray();
 		}
 
 		public override void OnIOSignalValueChanged(SmartComponent component, IOSignal signal)
@@ -163,14 +163,14 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 			case "Execute":
 				component.IOSignals["Paused"].Value = 0;
 				component.IOSignals["Executing"].Value = 1;
-				double num = (double)component.Properties["Duration"].Value * 1000.0;
-				if (num == 0.0 || Simulator.State == SimulationState.Stopped || Simulator.State == SimulationState.Ready)
+				double duration = (double)component.Properties["Duration"].Value * 1000.0;
+				if (duration == 0.0 || Simulator.State == SimulationState.Stopped || Simulator.State == SimulationState.Ready)
 				{
 					MoveToEnd(component);
 				}
 				else if (!component.StateCache.ContainsKey("TimeLeft"))
 				{
-					component.StateCache["TimeLeft"] = num;
+					component.StateCache["TimeLeft"] = duration;
 				}
 				break;
 			case "Cancel":
@@ -231,11 +231,11 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 			{
 				return;
 			}
-			if (!component.StateCache.TryGetValue("TimeLeft", out object value))
+			if (!component.StateCache.TryGetValue("TimeLeft", out object timeLeft))
 			{
 				return;
 			}
-			if ((double)value <= 0.0)
+			if ((double)timeLeft <= 0.0)
 			{
 				MoveToEnd(component);
 				return;
@@ -247,17 +247,17 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 			}
 			double[] jointValues = mechanism.GetJointValues();
 			double[] endPose = GetEndPose(component);
-			bool flag = true;
+			bool atEndPose = true;
 			for (int i = 0; i < jointValues.Length; i++)
 			{
-				double num = (endPose[i] - jointValues[i]) / (double)value;
-				if (num != 0.0)
+				double speed = (endPose[i] - jointValues[i]) / (double)timeLeft;
+				if (speed != 0.0)
 				{
-					flag = false;
+					atEndPose = false;
 				}
-				jointValues[i] += num * (dSimTime - dPrevSimTime);
+				jointValues[i] += speed * (dSimTime - dPrevSimTime);
 			}
-			if (flag)
+			if (atEndPose)
 			{
 				MoveToEnd(component);
 				return;
@@ -268,7 +268,7 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 			}
 			finally
 			{
-				component.StateCache["TimeLeft"] = (double)value - (dSimTime - dPrevSimTime);
+				component.StateCache["TimeLeft"] = (double)timeLeft - (dSimTime - dPrevSimTime);
 			}
 		}
 	}

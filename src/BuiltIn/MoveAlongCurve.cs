@@ -98,136 +98,135 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 			{
 				return;
 			}
-			IHasTransform hasTransform = (IHasTransform)component.Properties["Object"].Value;
+			IHasTransform movedObject = (IHasTransform)component.Properties["Object"].Value;
 			Part part = (Part)component.Properties["WirePart"].Value;
-			if (hasTransform == null || part == null)
+			if (movedObject == null || part == null)
 			{
 				return;
 			}
 			component.StateCache.TryGetValue("BodyIndex", out object value);
-			int num = 0;
+			int bodyIndex = 0;
 			if (value != null)
 			{
-				num = (int)value;
+				bodyIndex = (int)value;
 			}
 			component.StateCache.TryGetValue("ShellIndex", out value);
-			int num2 = 0;
+			int shellIndex = 0;
 			if (value != null)
 			{
-				num2 = (int)value;
+				shellIndex = (int)value;
 			}
 			component.StateCache.TryGetValue("WireIndex", out value);
-			int num3 = 0;
+			int wireIndex = 0;
 			if (value != null)
 			{
-				num3 = (int)value;
+				wireIndex = (int)value;
 			}
 			component.StateCache.TryGetValue("CoedgeIndex", out value);
-			int num4 = 0;
+			int coedgeIndex = 0;
 			if (value != null)
 			{
-				num4 = (int)value;
+				coedgeIndex = (int)value;
 			}
-			Body body = part.Bodies[num];
-			Body body2 = body;
-			Shell shell = body.Shells[num2];
-			Wire wire = shell.Wires[num3];
-			Coedge coedge = wire.Coedges[num4];
+			Body body = part.Bodies[bodyIndex];
+			Body endBody = body;
+			Shell shell = body.Shells[shellIndex];
+			Wire wire = shell.Wires[wireIndex];
+			Coedge coedge = wire.Coedges[coedgeIndex];
 			Edge edge = coedge.Edge;
-			Edge edge2 = edge;
+			Edge endEdge = edge;
 			bool reversed = coedge.Reversed;
-			bool flag = reversed;
-			double num5 = (double)component.Properties["Speed"].Value;
+			bool endReversed = reversed;
+			double speed = (double)component.Properties["Speed"].Value;
 			double length = edge.Length;
-			double num6 = length;
-			bool flag2 = false;
-			double num7 = 0.0;
+			double startLength = length;
+			bool reachedEnd = false;
+			double startDistance = 0.0;
 			if (component.StateCache.TryGetValue("Distance", out value))
 			{
-				num7 = (double)value;
+				startDistance = (double)value;
 			}
-			double num8 = num7 + num5 * (simulationTime - previousTime) * 0.001;
-			while (num8 > length)
+			double distance = startDistance + speed * (simulationTime - previousTime) * 0.001;
+			while (distance > length)
 			{
-				num8 -= length;
-				if (wire.Closed && num4 == wire.Coedges.Count - 1)
+				distance -= length;
+				if (wire.Closed && coedgeIndex == wire.Coedges.Count - 1)
 				{
-					num4 = 0;
+					coedgeIndex = 0;
 				}
 				else
 				{
-					num4++;
+					coedgeIndex++;
 				}
-				while (num4 >= wire.Coedges.Count)
+				while (coedgeIndex >= wire.Coedges.Count)
 				{
-					num3++;
-					for (; num3 >= shell.Wires.Count; num3 = 0)
+					wireIndex++;
+					for (; wireIndex >= shell.Wires.Count; wireIndex = 0)
 					{
-						num2++;
-						for (; num2 >= body2.Shells.Count; num2 = 0)
+						shellIndex++;
+						for (; shellIndex >= endBody.Shells.Count; shellIndex = 0)
 						{
-							num++;
-							if (num >= part.Bodies.Count)
+							bodyIndex++;
+							if (bodyIndex >= part.Bodies.Count)
 							{
-								flag2 = true;
-								num8 = length;
+								reachedEnd = true;
+								distance = length;
 								break;
 							}
-							body2 = part.Bodies[num];
+							endBody = part.Bodies[bodyIndex];
 						}
-						if (flag2)
+						if (reachedEnd)
 						{
 							break;
 						}
-						shell = body2.Shells[num2];
+						shell = endBody.Shells[shellIndex];
 					}
-					if (flag2)
+					if (reachedEnd)
 					{
 						break;
 					}
-					wire = shell.Wires[num3];
-					num4 = 0;
+					wire = shell.Wires[wireIndex];
+					coedgeIndex = 0;
 				}
-				if (flag2)
+				if (reachedEnd)
 				{
 					break;
 				}
-				Coedge coedge2 = wire.Coedges[num4];
-				edge2 = coedge2.Edge;
-				flag = coedge2.Reversed;
-				length = edge2.Length;
+				Coedge nextCoedge = wire.Coedges[coedgeIndex];
+				endEdge = nextCoedge.Edge;
+				endReversed = nextCoedge.Reversed;
+				length = endEdge.Length;
 			}
-			Matrix4 globalMatrix = body.Transform.GlobalMatrix;
-			Matrix4 globalMatrix2 = body2.Transform.GlobalMatrix;
-			double parameterAtLength = edge.GetParameterAtLength(reversed ? (num6 - num7) : num7);
-			double parameterAtLength2 = edge2.GetParameterAtLength(flag ? (length - num8) : num8);
-			Vector3 vector = globalMatrix.MultiplyPoint(edge.GetPointAtParameter(parameterAtLength));
-			Vector3 vector2 = globalMatrix2.MultiplyPoint(edge2.GetPointAtParameter(parameterAtLength2));
-			Vector3 vector3 = vector2 - vector;
-			Vector3 b = globalMatrix.MultiplyVector(edge.GetTangent(parameterAtLength));
-			Vector3 a = globalMatrix2.MultiplyVector(edge2.GetTangent(parameterAtLength2));
-			Vector3 b2 = b.Cross(a);
-			if (b2.Length() == 0.0 || (bool)component.Properties["KeepOrientation"].Value)
+			Matrix4 startMatrix = body.Transform.GlobalMatrix;
+			Matrix4 endMatrix = endBody.Transform.GlobalMatrix;
+			double startParameter = edge.GetParameterAtLength(reversed ? (startLength - startDistance) : startDistance);
+			double endParameter = endEdge.GetParameterAtLength(endReversed ? (length - distance) : distance);
+			Vector3 startPoint = startMatrix.MultiplyPoint(edge.GetPointAtParameter(startParameter));
+			Vector3 endPoint = endMatrix.MultiplyPoint(endEdge.GetPointAtParameter(endParameter));
+			Vector3 translation = endPoint - startPoint;
+			Vector3 startTangent = startMatrix.MultiplyVector(edge.GetTangent(startParameter));
+			Vector3 endTangent = endMatrix.MultiplyVector(endEdge.GetTangent(endParameter));
+			Vector3 binormal = startTangent.Cross(endTangent);
+			if (binormal.Length() == 0.0 || (bool)component.Properties["KeepOrientation"].Value)
 			{
-				Matrix4 globalMatrix3 = hasTransform.Transform.GlobalMatrix;
-				Matrix4 globalMatrix4 = globalMatrix3;
-				globalMatrix4.Translation += vector3;
-				hasTransform.Transform.GlobalMatrix = globalMatrix4;
+				Matrix4 objectMatrix = movedObject.Transform.GlobalMatrix;
+				objectMatrix.Translation += translation;
+				movedObject.Transform.GlobalMatrix = objectMatrix;
 			}
 			else
 			{
-				b2.Normalize();
-				b.Normalize();
-				a.Normalize();
-				Vector3 a2 = b2.Cross(b);
-				Vector3 a3 = b2.Cross(a);
-				Matrix4 a4 = new Matrix4(b, a2, b2, vector);
-				Matrix4 b3 = new Matrix4(a, a3, b2, vector2);
-				a4.InvertRigid();
-				Matrix4 globalMatrix5 = a4 * hasTransform.Transform.GlobalMatrix;
-				hasTransform.Transform.GlobalMatrix = b3 * globalMatrix5;
+				binormal.Normalize();
+				startTangent.Normalize();
+				endTangent.Normalize();
+				Vector3 startSide = binormal.Cross(startTangent);
+				Vector3 endSide = binormal.Cross(endTangent);
+				Matrix4 startFrame = new Matrix4(startTangent, startSide, binormal, startPoint);
+				Matrix4 endFrame = new Matrix4(endTangent, endSide, binormal, endPoint);
+				startFrame.InvertRigid();
+				Matrix4 relativeMatrix = startFrame * movedObject.Transform.GlobalMatrix;
+				movedObject.Transform.GlobalMatrix = endFrame * relativeMatrix;
 			}
-			if (flag2)
+			if (reachedEnd)
 			{
 				component.StateCache.Clear();
 				component.IOSignals["Executed"].Pulse();
@@ -235,11 +234,11 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 			}
 			else
 			{
-				component.StateCache["Distance"] = num8;
-				component.StateCache["BodyIndex"] = num;
-				component.StateCache["ShellIndex"] = num2;
-				component.StateCache["WireIndex"] = num3;
-				component.StateCache["CoedgeIndex"] = num4;
+				component.StateCache["Distance"] = distance;
+				component.StateCache["BodyIndex"] = bodyIndex;
+				component.StateCache["ShellIndex"] = shellIndex;
+				component.StateCache["WireIndex"] = wireIndex;
+				component.StateCache["CoedgeIndex"] = coedgeIndex;
 			}
 		}
 	}

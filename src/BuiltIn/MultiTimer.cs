@@ -7,53 +7,53 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 	{
 		public override void OnPropertyValueChanged(SmartComponent component, DynamicProperty changedProperty, object oldValue)
 		{
-			if (!(changedProperty.Name == "Count"))
+			if (changedProperty.Name != "Count")
 			{
 				return;
 			}
-			int num = (int)changedProperty.Value;
+			int count = (int)changedProperty.Value;
 			int i = 1;
-			for (; i <= num; i++)
+			for (; i <= count; i++)
 			{
-				DynamicProperty dynamicProperty = component.Properties["Time" + i];
-				if (dynamicProperty == null)
+				DynamicProperty timeProperty = component.Properties["Time" + i];
+				if (timeProperty == null)
 				{
-					dynamicProperty = new DynamicProperty("Time" + i, "System.Double");
-					dynamicProperty.Attributes.Add(KnownAttributeKey.Quantity, "Time");
-					dynamicProperty.Attributes.Add(KnownAttributeKey.MinValue, "0");
-					component.Properties.Add(dynamicProperty);
+					timeProperty = new DynamicProperty("Time" + i, "System.Double");
+					timeProperty.Attributes.Add(KnownAttributeKey.Quantity, "Time");
+					timeProperty.Attributes.Add(KnownAttributeKey.MinValue, "0");
+					component.Properties.Add(timeProperty);
 				}
 			}
 			while (true)
 			{
-				DynamicProperty dynamicProperty2 = component.Properties["Time" + i];
-				if (dynamicProperty2 == null)
+				DynamicProperty timeProperty = component.Properties["Time" + i];
+				if (timeProperty == null)
 				{
 					break;
 				}
-				component.Properties.Remove(dynamicProperty2.Name);
+				component.Properties.Remove(timeProperty.Name);
 				i++;
 			}
 			int j;
-			for (j = 1; j <= num; j++)
+			for (j = 1; j <= count; j++)
 			{
-				IOSignal iOSignal = component.IOSignals["Output" + j];
-				if (iOSignal == null)
+				IOSignal outputSignal = component.IOSignals["Output" + j];
+				if (outputSignal == null)
 				{
-					iOSignal = new IOSignal("Output" + j, IOSignalType.DigitalOutput);
-					iOSignal.ReadOnly = true;
-					iOSignal.AutoReset = true;
-					component.IOSignals.Add(iOSignal);
+					outputSignal = new IOSignal("Output" + j, IOSignalType.DigitalOutput);
+					outputSignal.ReadOnly = true;
+					outputSignal.AutoReset = true;
+					component.IOSignals.Add(outputSignal);
 				}
 			}
 			while (true)
 			{
-				IOSignal iOSignal2 = component.IOSignals["Output" + j];
-				if (iOSignal2 == null)
+				IOSignal outputSignal = component.IOSignals["Output" + j];
+				if (outputSignal == null)
 				{
 					break;
 				}
-				component.IOSignals.Remove(iOSignal2.Name);
+				component.IOSignals.Remove(outputSignal.Name);
 				j++;
 			}
 		}
@@ -65,21 +65,21 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 				return 0.0;
 			}
 			double currentTime = GetCurrentTime(component);
-			double num = double.MaxValue;
-			int num2 = (int)component.Properties["Count"].Value;
-			for (int i = 1; i <= num2; i++)
+			double nextTime = double.MaxValue;
+			int count = (int)component.Properties["Count"].Value;
+			for (int i = 1; i <= count; i++)
 			{
-				double num3 = (double)component.Properties["Time" + i].Value * 1000.0;
-				if (currentTime < num3 && num3 < num)
+				double time = (double)component.Properties["Time" + i].Value * 1000.0;
+				if (currentTime < time && time < nextTime)
 				{
-					num = num3;
+					nextTime = time;
 				}
 			}
-			if (!(num < double.MaxValue))
+			if (nextTime == double.MaxValue)
 			{
 				return 0.0;
 			}
-			return num - currentTime;
+			return nextTime - currentTime;
 		}
 
 		public override void OnSimulationStep(SmartComponent component, double dSimTime, double dPrevSimTime)
@@ -89,14 +89,14 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 				return;
 			}
 			double currentTime = GetCurrentTime(component);
-			double num = currentTime + (dSimTime - dPrevSimTime);
-			component.Properties["CurrentTime"].Value = num * 0.001;
-			component.StateCache["CurrentMs"] = num;
-			int num2 = (int)component.Properties["Count"].Value;
-			for (int i = 1; i <= num2; i++)
+			double newTime = currentTime + (dSimTime - dPrevSimTime);
+			component.Properties["CurrentTime"].Value = newTime * 0.001;
+			component.StateCache["CurrentMs"] = newTime;
+			int count = (int)component.Properties["Count"].Value;
+			for (int i = 1; i <= count; i++)
 			{
-				double num3 = (double)component.Properties["Time" + i].Value * 1000.0;
-				if (currentTime < num3 && num3 <= num + 0.1)
+				double time = (double)component.Properties["Time" + i].Value * 1000.0;
+				if (currentTime < time && time <= newTime + 0.1)
 				{
 					component.IOSignals["Output" + i].Pulse();
 				}

@@ -18,34 +18,34 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 			if (property.Name == "Pose")
 			{
 				Mechanism mechanism = component.Properties["Mechanism"].Value as Mechanism;
-				List<string> list = new List<string>();
-				List<string> list2 = new List<string>();
+				List<string> values = new List<string>();
+				List<string> displayValues = new List<string>();
 				if (mechanism != null)
 				{
-					int num = 0;
+					int index = 0;
 					if (mechanism.GetSyncPosition().Length > 0)
 					{
-						list.Add(num++.ToString());
-						list2.Add("SyncPose");
+						values.Add(index++.ToString());
+						displayValues.Add("SyncPose");
 					}
 					if (mechanism.GetHomePosition().Length > 0)
 					{
-						list.Add(num++.ToString());
-						list2.Add("HomePose");
+						values.Add(index++.ToString());
+						displayValues.Add("HomePose");
 					}
 					foreach (string key in mechanism.GetUserDefinedJointPositions().Keys)
 					{
-						list.Add(num++.ToString());
-						list2.Add(key);
+						values.Add(index++.ToString());
+						displayValues.Add(key);
 					}
 				}
 				if (attribute == KnownAttributeKey.AllowedValues)
 				{
-					return string.Join(";", list.ToArray());
+					return string.Join(";", values.ToArray());
 				}
 				if (attribute == KnownAttributeKey.DisplayValues)
 				{
-					return string.Join(";", list2.ToArray());
+					return string.Join(";", displayValues.ToArray());
 				}
 			}
 			return base.QueryPropertyAttributeValue(component, property, attribute);
@@ -54,22 +54,22 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 		protected override double[] CalcEndPose(SmartComponent component)
 		{
 			Mechanism mechanism = component.Properties["Mechanism"].Value as Mechanism;
-			int num = (int)component.Properties["Pose"].Value;
-			List<double[]> list = new List<double[]>();
-			double[] syncPosition = mechanism.GetSyncPosition();
-			if (syncPosition.Length > 0)
+			int pose = (int)component.Properties["Pose"].Value;
+			List<double[]> poses = new List<double[]>();
+			double[] position = mechanism.GetSyncPosition();
+			if (position.Length > 0)
 			{
-				list.Add(syncPosition);
+				poses.Add(position);
 			}
-			syncPosition = mechanism.GetHomePosition();
-			if (syncPosition.Length > 0)
+			position = mechanism.GetHomePosition();
+			if (position.Length > 0)
 			{
-				list.Add(syncPosition);
+				poses.Add(position);
 			}
-			list.AddRange(mechanism.GetUserDefinedJointPositions().Values);
-			if (num < list.Count)
+			poses.AddRange(mechanism.GetUserDefinedJointPositions().Values);
+			if (pose < poses.Count)
 			{
-				return list[num];
+				return poses[pose];
 			}
 			return new double[mechanism.GetActiveJoints().Length];
 		}

@@ -45,15 +45,15 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 				return 0.0;
 			}
 			double currentTime = GetCurrentTime(component);
-			double num = (double)component.Properties["StartTime"].Value * 1000.0;
-			double num2 = (double)component.Properties["Interval"].Value * 1000.0;
-			double num3 = ((bool)component.Properties["Repeat"].Value && num2 > 0.0) ? Math.Ceiling((currentTime - num) / num2) : 0.0;
-			double num4 = num + num3 * num2;
-			if (num4 <= currentTime)
+			double startTime = (double)component.Properties["StartTime"].Value * 1000.0;
+			double interval = (double)component.Properties["Interval"].Value * 1000.0;
+			double intervalCount = ((bool)component.Properties["Repeat"].Value && interval > 0.0) ? Math.Ceiling((currentTime - startTime) / interval) : 0.0;
+			double nextPulseTime = startTime + intervalCount * interval;
+			if (nextPulseTime <= currentTime)
 			{
 				return 0.0;
 			}
-			return num4 - currentTime;
+			return nextPulseTime - currentTime;
 		}
 
 		public override void OnSimulationStep(SmartComponent component, double dSimTime, double dPrevSimTime)
@@ -62,15 +62,15 @@ namespace RobotStudio.Services.Modeling.BuiltIn
 			{
 				return;
 			}
-			double num = GetCurrentTime(component);
-			double num2 = num + (dSimTime - dPrevSimTime);
-			component.Properties["CurrentTime"].Value = num2 * 0.001;
-			component.StateCache["CurrentMs"] = num2;
-			double num3 = (double)component.Properties["StartTime"].Value * 1000.0;
-			double num4 = (double)component.Properties["Interval"].Value * 1000.0;
-			double num5 = ((bool)component.Properties["Repeat"].Value && num4 > 0.0) ? Math.Ceiling((num - num3) / num4) : 0.0;
-			double num6 = num3 + num5 * num4;
-			if (num5 >= 0.0 && num < num6 && num6 <= num2 + 0.1)
+			double currentTime = GetCurrentTime(component);
+			double newTime = currentTime + (dSimTime - dPrevSimTime);
+			component.Properties["CurrentTime"].Value = newTime * 0.001;
+			component.StateCache["CurrentMs"] = newTime;
+			double startTime = (double)component.Properties["StartTime"].Value * 1000.0;
+			double interval = (double)component.Properties["Interval"].Value * 1000.0;
+			double intervalCount = ((bool)component.Properties["Repeat"].Value && interval > 0.0) ? Math.Ceiling((currentTime - startTime) / interval) : 0.0;
+			double nextPulseTime = startTime + intervalCount * interval;
+			if (intervalCount >= 0.0 && currentTime < nextPulseTime && nextPulseTime <= newTime + 0.1)
 			{
 				component.IOSignals["Output"].Pulse();
 			}
