@@ -222,12 +222,11 @@ namespace RobotStudio.Services.Modeling
 
         if (!signed || cert2 == null)
         {
-          string signature0 = ComputeFileHash(assemblyPath).ToString();
-          return VerifySignature2(signature0, null, comp.Name);
+          return IsTrustedSignature(ComputeFileHash(assemblyPath), null, comp.Name);
         }
 
         string signature = cert2.GetPublicKeyString();
-        return VerifySignature2(signature, cert2, comp.Name);
+        return IsTrustedSignature(signature, cert2, comp.Name);
       }
       catch (Exception ex)
       {
@@ -238,7 +237,7 @@ namespace RobotStudio.Services.Modeling
 
 
     // called from both above methods.
-    private static bool VerifySignature2(string signature, X509Certificate2 cert, string name)
+    private static bool IsTrustedSignature(string signature, X509Certificate2 cert, string name)
     {
 
       // If already in table, confirm

@@ -36,7 +36,7 @@ namespace RobotStudio.Services.Modeling
 						CompileCommon(sc, nav, defaultName, defaultResource, dppd, progressStart, progressEnd);
 						if (!String.IsNullOrEmpty(defaultResource))
 							LoadResources(sc, defaultResource);
-						CompileSmartComponentOrStationLogic2(sc, nav);
+						CompileBindingsAndConnections(sc, nav);
 						gc = sc;
 						break;
 
@@ -67,7 +67,7 @@ namespace RobotStudio.Services.Modeling
 							throw new ArgumentException("Station logic can only be imported into a station", "parent");
 						CompileSmartComponentOrStationLogic(station, nav, dppd);
 						CompileCommon(station, nav, defaultName, defaultResource, dppd, progressStart, progressEnd);
-						CompileSmartComponentOrStationLogic2(station, nav);
+						CompileBindingsAndConnections(station, nav);
 						gc = null;
 						break;
 

@@ -762,7 +762,7 @@ namespace RobotStudio.Services.Modeling
 			}
 		}
 
-		private void CompileSmartComponentOrStationLogic2(ProjectObject obj, XPathNavigator nav)
+		private void CompileBindingsAndConnections(ProjectObject obj, XPathNavigator nav)
 		{
 			Stations.IHasPropertyBindings hpb = obj as Stations.IHasPropertyBindings;
 			Stations.IHasIOConnections ioc = obj as Stations.IHasIOConnections;
